@@ -1,0 +1,14 @@
+namespace Belravio.MFind {
+    /// <summary>
+    /// プログラムの終了コード。
+    /// </summary>
+    internal enum ExitCode : int {
+        /// <summary>
+        /// Exit status: 0 for success, 1 when nothing matched, 2 for an error.
+        /// </summary>
+        OK = 0,
+        NotFound = 1,
+        Error = 2,
+    }
+
+}
