@@ -6,7 +6,7 @@ namespace Belravio.MFind {
         /// <summary>
         /// Exit status: 0 for success, 1 when nothing matched, 2 for an error.
         /// </summary>
-        OK = 0,
+        Success = 0,
         NotFound = 1,
         Error = 2,
     }

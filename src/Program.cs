@@ -133,6 +133,7 @@ namespace Belravio.MFind
 		/// <returns>プログラムの終了コード</returns>
 		static int Main(string[] args)
 		{
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 			try
 			{
 				return new Program(args).Main();
