@@ -19,13 +19,8 @@ namespace Belravio.MFind.Tests {
         public String Read(String name) => File.ReadAllText(this.PathOf(name));
 
         /// <summary>標準入力に input を与えて実行します。</summary>
-        public (Int32 Code, String Out, String Err) Run(String input, params String[] args) {
-            var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = this.Dir };
-            psi.ArgumentList.Add(Program);
-            foreach (String a in args)
-                psi.ArgumentList.Add(a);
-            return Start(psi, input);
-        }
+        public (Int32 Code, String Out, String Err) Run(String input, params String[] args) =>
+            this.Start(new ProcessStartInfo("dotnet", args.Prepend(Program)), input);
 
         /// <summary>終了コードと標準出力だけを返します。</summary>
         public (Int32 Code, String Out) Output(String input, params String[] args) {
@@ -35,14 +30,12 @@ namespace Belravio.MFind.Tests {
 
         /// <summary>util-linux の script で疑似端末を作り、keys をキー入力として実行します。</summary>
         public (Int32 Code, String Out, String Err) RunOnTerminal(String keys, params String[] args) {
-            String command = String.Join(" ", new[] { "dotnet", Program }.Concat(args).Select(a => "'" + a + "'"));
-            var psi = new ProcessStartInfo("script") { WorkingDirectory = this.Dir };
-            foreach (String a in new[] { "-qec", command, "/dev/null" })
-                psi.ArgumentList.Add(a);
-            return Start(psi, keys);
+            String command = String.Join(" ", args.Prepend(Program).Prepend("dotnet").Select(a => "'" + a + "'"));
+            return this.Start(new ProcessStartInfo("script", new[] { "-qec", command, "/dev/null" }), keys);
         }
 
-        private static (Int32, String, String) Start(ProcessStartInfo psi, String input) {
+        private (Int32, String, String) Start(ProcessStartInfo psi, String input) {
+            psi.WorkingDirectory = this.Dir;
             psi.RedirectStandardInput = psi.RedirectStandardOutput = psi.RedirectStandardError = true;
             psi.StandardInputEncoding = psi.StandardOutputEncoding = psi.StandardErrorEncoding = new UTF8Encoding(false);
             using var p = Process.Start(psi);
