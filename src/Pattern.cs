@@ -144,7 +144,9 @@ namespace Belravio.MFind {
 
         /// <summary>置換文字列内のエスケープシーケンスを解析します。</summary>
         private String ParseReplacementEscapes(String repl) {
-            return BackslashEscape.Replace(repl, this.ParseReplacementEscape);
+            // An escape that yields "$" (such as "\$" or "\x24") stands for a literal dollar sign,
+            // so it is doubled before the regex substitution sees it.
+            return BackslashEscape.Replace(repl, m => this.ParseReplacementEscape(m).Replace("$", "$$"));
         }
         /// <summary>置換文字列内のエスケープシークエンスひとつを解析します。</summary>
         private String ParseReplacementEscape(Match m) {

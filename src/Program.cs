@@ -1094,10 +1094,11 @@ namespace Belravio.MFind
 		/// <param name="fileName">検索しているファイルの名前、
 		/// 標準入力なら "-"</param>
 		/// <param name="lineNumber">文字列の行位置 (ファイル単位検索の時は 0)</param>
-		/// <returns>呼び出し毎のどれかで true が返ったら true、
-		/// そうでなければ false は返します</returns>
+		/// <returns>置換で文字列が変わったら true、
+		/// そうでなければ false を返します</returns>
 		bool SearchAndReplace(ref string text, string fileName, int lineNumber)
 		{
+			string original = text;
 			bool changed = false;
 			bool compared = false;
 			// This delegate is called by a pattern before it replaces text. Returning false keeps
@@ -1142,7 +1143,8 @@ namespace Belravio.MFind
 
 			if (compared)
 				Console.WriteLine();
-			return changed;
+			// A hit alone is not a change: the file is rewritten only when the text differs.
+			return text != original;
 		}
 
 		/// <summary>制御文字を表示できるように文字列をエスケープします。</summary>

@@ -119,8 +119,8 @@ namespace Belravio.MFind.Tests {
         public void ShiftJisAndEucJp() {
             this.box.WriteBytes("sj.txt", 0x90, 0xA2, 0x8A, 0x45, 0x0A);  // "世界\n"
             Assert.Equal((0, "世界\n"), this.box.Output("", "/ES", "/世界/", "sj.txt"));
-            this.box.Run("", "/ES", "/WE", "/世界/", "sj.txt");
-            Assert.Equal(new Byte[] { 0xC0, 0xA4, 0xB3, 0xA6, 0x0A }, File.ReadAllBytes(this.box.PathOf("sj.txt")));
+            this.box.Run("", "/ES", "/WE", "/世/界/", "sj.txt");
+            Assert.Equal(new Byte[] { 0xB3, 0xA6, 0xB3, 0xA6, 0x0A }, File.ReadAllBytes(this.box.PathOf("sj.txt")));  // "界界\n"
         }
 
         [Theory]
