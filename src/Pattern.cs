@@ -14,19 +14,32 @@ namespace Belravio.MFind {
         /// リテラル指定ではないパターン指定のパース用正規表現。
         /// </summary>
         private const String NonliteralPatternSrc =
-"^\r\n((?!\\\\).)(?<input>(?>(?:\\\\.|(?!\\1).)*))\\1\r\n(?:(?<repl>(?>(?:\\\\.|(?!\\1).)*))\\1)?\r\n(?<opt>(?:(?!\\1).)*)\r\n$";
+@"^
+((?!\\).)(?<input>(?>(?:\\.|(?!\1).)*))\1
+(?:(?<repl>(?>(?:\\.|(?!\1).)*))\1)?
+(?<opt>(?:(?!\1).)*)
+$";
 
         /// <summary>
         /// リテラル指定のパターン指定のパース用正規表現。
         /// </summary>
         private const String LiteralPatternSrc =
-"^\r\n(.)(?<input>(?>(?:(?!\\1).)*))\\1\r\n(?:(?<repl>(?>(?:(?!\\1).)*))\\1)?\r\n(?<opt>(?:(?!\\1).)*)\r\n$";
+@"^
+(.)(?<input>(?>(?:(?!\1).)*))\1
+(?:(?<repl>(?>(?:(?!\1).)*))\1)?
+(?<opt>(?:(?!\1).)*)
+$";
 
         /// <summary>
         /// 置換文字列でバックスラッシュに続くエスケープシーケンスを解析。
         /// </summary>
         private const String BackslashEscapeSrc =
-"\\\\(\r\n(?<octal>[0-7]{1,3})|\r\nx(?<hex2>[0-9a-fA-F]{2})|\r\nc(?<ctrl>.)|\r\nu(?<hex4>[0-9a-fA-F]{4})|\r\n.)";
+@"\\(
+(?<octal>[0-7]{1,3})|
+x(?<hex2>[0-9a-fA-F]{2})|
+c(?<ctrl>.)|
+u(?<hex4>[0-9a-fA-F]{4})|
+.)";
 
         #endregion
 
