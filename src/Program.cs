@@ -164,7 +164,7 @@ namespace Belravio.MFind
 				catch { }
 				Console.Error.WriteLine("発生した例外: {0}", ex);
 			}
-			return 2;
+			return (int) ExitCode.Error;
 		}
 
 		#endregion
@@ -796,13 +796,13 @@ namespace Belravio.MFind
 			if (this.printHelp)
 			{
 				PrintHelp();
-				return 0;
+				return (int) ExitCode.Success;
 			}
 
 			if (this.patterns == null || this.patterns.Count == 0)
 			{
 				Console.Error.WriteLine("検索/置換文字列が一つもありません。");
-				return 2;
+				return (int) ExitCode.Error;
 			}
 			if (!this.writeFile)
 			{
@@ -813,7 +813,7 @@ namespace Belravio.MFind
 
 			DoSearch();
 			// Exit codes: Error takes precedence, then NotFound when nothing was printed,
-			// otherwise Success. In Main, 2 is returned for fatal failures.
+			// otherwise Success. In Main, Error is returned for fatal failures.
 			if (this.exitCode == ExitCode.Success && !this.matched)
 				this.exitCode = ExitCode.NotFound;
 			return (int) this.exitCode;
@@ -1038,7 +1038,7 @@ namespace Belravio.MFind
 					// truncated before it is overwritten.
 					backupStream.SetLength(0);
 					int readCount;
-					while ((readCount = stream.Read(buffer, 0, 4096)) > 0)
+					while ((readCount = stream.Read(buffer, 0, buffer.Length)) > 0)
 						backupStream.Write(buffer, 0, readCount);
 				}
 				return true;
