@@ -2,7 +2,7 @@ namespace Belravio.MFind {
     /// <summary>
     /// プログラムの終了コード。
     /// </summary>
-    internal enum ExitCode : int {
+    internal enum ExitCode {
         /// <summary>
         /// Exit status: 0 for success, 1 when nothing matched, 2 for an error.
         /// </summary>

@@ -61,7 +61,7 @@ namespace Belravio.MFind
 		const string Iso2022JpEncoding = "iso-2022-jp";
 
 		/// <summary>バックアップファイルにつける拡張子です。</summary>
-		const string BackupFileNameAppendix = ".old";
+		const string BackupFileExtension = ".old";
 
 		/// <summary>標準入力を表すファイル名です。</summary>
 		const string StdInFileName1 = "/", StdInFileName2 = "-";
@@ -92,9 +92,9 @@ namespace Belravio.MFind
 
 		/// <summary>入力ファイルのエンコーディング</summary>
 		Encoding inputEncoding;
-		/// <summary>ファイル出力書のエンコーディング</summary>
+		/// <summary>ファイル出力のエンコーディング</summary>
 		Encoding fileOutputEncoding;
-		/// <summary>コンソールエンコーディングエンコーディング</summary>
+		/// <summary>コンソール出力のエンコーディング</summary>
 		Encoding consoleOutputEncoding;
 
 		/// <summary>検索/置換ペアのリスト</summary>
@@ -493,8 +493,8 @@ namespace Belravio.MFind
 
 			// Reading KeyAvailable throws InvalidOperationException when standard input is
 			// redirected. That is used here to detect that no interactive Y/N prompt is possible.
-			// The value itself is ignored; GetType only forces the property read.
-			try { Console.KeyAvailable.GetType(); }
+			// The value itself is ignored; the discard only forces the property read.
+			try { _ = Console.KeyAvailable; }
 			catch (InvalidOperationException)
 			{
 				// コンソールが入力可能でないので対話的に確認できない
@@ -915,7 +915,7 @@ namespace Belravio.MFind
 			{
 				if (this.writeFile)
 				{
-					// 置換をファイルに保存するならば書き込み可能モードでの回を試行します。
+					// 置換をファイルに保存するならば書き込み可能モードでのオープンを試行します。
 					try
 					{
 						// If the file cannot be opened for writing, it is still searched
@@ -991,13 +991,13 @@ namespace Belravio.MFind
 		}
 
 		/// <summary>ファイルのバックアップを作ります。</summary>
-		/// <param name="stream">元ファイルのファストリーム
+		/// <param name="stream">元ファイルのファイルストリーム
 		/// (stream.CanSeek == true, stream.CanWrite == true)</param>
 		/// <param name="file">バックアップするファイル</param>
 		/// <returns>成功なら true、失敗なら false</returns>
 		bool BackUp(FileStream stream, FileInfo file)
 		{
-			string backupFileName = file.FullName + BackupFileNameAppendix;
+			string backupFileName = file.FullName + BackupFileExtension;
 			FileStream backupStream;
 			try
 			{
